@@ -1,4 +1,4 @@
-using Dapper.SimpleCRUD;
+using static Dapper.SimpleCRUD;
 using System;
 using System.Linq;
 

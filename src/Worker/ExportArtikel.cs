@@ -71,7 +71,7 @@ namespace Check24Connector.Worker
                         string.IsNullOrWhiteSpace(Settings.HaendlerFTPPwd))
                         return;
 
-                    if (Yanis42.TesteSystemAufShutdown())
+                    if (Torronex42.TesteSystemAufShutdown())
                     {
                         timerWorker.Stop();
                         return;
@@ -208,11 +208,11 @@ namespace Check24Connector.Worker
                                 if (zaehler % 30 == 0)
                                 {
                                     SimpleLog.Info("Bearbeite Artikel -BeachteCPULeistung anfang", true);
-                                    Yanis42.BeachteCPULeistung(1);
+                                    Torronex42.BeachteCPULeistung(1);
                                     SimpleLog.Info("Bearbeite Artikel -BeachteCPULeistung ende", true);
                                 }
 
-                                if (Yanis42.TesteSystemAufShutdown())
+                                if (Torronex42.TesteSystemAufShutdown())
                                 {
                                     timerWorker.Stop();
                                     return;
