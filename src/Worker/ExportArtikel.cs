@@ -56,7 +56,7 @@ namespace Check24Connector.Worker
                 {
                     try // Export Artikel im Abstand von TimerExportArtikel - also nicht zu häufig, auch bei vielen Neustarts der Software
                     {
-                        if (DateTime.Parse(Option.LeseOption("CHECK24Connector.ExportArtikel.LetzterExport", "31-12-1970 00:00:00")).AddSeconds(Settings.TimerExportArtikel) > DateTime.UtcNow) return;
+                        if (DateTime.Parse(Option.LeseOption(Settings.ModulKennungOptionen + ".ExportArtikel.LetzterExport", "31-12-1970 00:00:00")).AddSeconds(Settings.TimerExportArtikel) > DateTime.UtcNow) return;
                         Option.SchreibeOption(Settings.ModulKennungOptionen + ".ExportArtikel.LetzterExport", DateTime.UtcNow.ToString());
                     }
                     catch
@@ -360,12 +360,12 @@ namespace Check24Connector.Worker
 
 
                             // Gesamt-Zähler, für Allgemeine Hinweise ... 
-                            var gesamt = Convert.ToInt32(Option.LeseOption("CHECK24Connector.ExportArtikelFeed.Gesamt", "0"));
+                            var gesamt = Convert.ToInt32(Option.LeseOption(Settings.ModulKennungOptionen + ".ExportArtikelFeed.Gesamt", "0"));
                             gesamt += 1;
                             Option.SchreibeOption(Settings.ModulKennungOptionen + ".ExportArtikelFeed.Gesamt", gesamt.ToString());
 
                             // Zähle Läufe des Worker für ArtikelFeed
-                            var start = Convert.ToInt32(Option.LeseOption("CHECK24Connector.ExportArtikelFeed.Start", "0"));
+                            var start = Convert.ToInt32(Option.LeseOption(Settings.ModulKennungOptionen + ".ExportArtikelFeed.Start", "0"));
                             start += 1;
                             Option.SchreibeOption(Settings.ModulKennungOptionen + ".ExportArtikelFeed.Start", start.ToString());
 
