@@ -36,7 +36,8 @@ namespace Check24Connector.Tests
         /// <summary>
         /// Creates the worker on a thread of its own with German culture, as App.OnStartup sets it,
         /// and runs that thread's dispatcher until the condition holds or the time is up. The
-        /// thread ends afterwards, so the worker's timer never ticks again.
+        /// thread ends afterwards, so the worker's timer never ticks again, and a run that is under
+        /// way is waited for.
         /// </summary>
         protected static bool LasseLaufen(Func<object> erzeugeWorker, Func<bool> bedingung, int sekunden = 40)
         {
@@ -65,7 +66,9 @@ namespace Check24Connector.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
-            return erfuellt;
+            lock (C24Tools.Semaphore.WorkerExportArtikel)
+                lock (C24Tools.Semaphore.WorkerImportBestellungen)
+                    return erfuellt;
         }
     }
 }
