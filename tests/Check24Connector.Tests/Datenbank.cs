@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Windows.Threading;
 using Dapper;
 using Npgsql;
+using Check24Connector.C24Settings;
 using Xunit;
 using y42Tools;
 
@@ -31,6 +33,18 @@ namespace Check24Connector.Tests
         {
             using (var conn = new NpgsqlConnection(DB.ConnectionString))
                 return conn.ExecuteScalar<T>(sql, parameter);
+        }
+
+        protected static string Opt(string name) => Option.LeseOption(Settings.ModulKennungOptionen + name, null);
+
+        protected static long Nachrichten(string text) => Wert<long>(
+            "select count(*) from y42.nachrichten n join y42.gruppen g on g.id = n.id_gruppe where g.kurzname = 'ad' and n.text like @text", new { text = "%" + text + "%" });
+
+        /// <summary>Runs until the worker has run as often as asked, seen by its last-run option changing.</summary>
+        protected static bool Laeufe(Func<object> erzeugeWorker, string letzterLauf, int anzahl)
+        {
+            var gesehen = new HashSet<string> { Opt(letzterLauf) };
+            return LasseLaufen(erzeugeWorker, () => gesehen.Add(Opt(letzterLauf)) && gesehen.Count > anzahl, 20 * anzahl);
         }
 
         /// <summary>

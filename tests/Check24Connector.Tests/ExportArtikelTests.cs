@@ -39,20 +39,10 @@ namespace Check24Connector.Tests
                 Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(Feed)), true);
         }
 
-        static string Opt(string name) => Option.LeseOption(Settings.ModulKennungOptionen + name, null);
-
-        static long Nachrichten(string text) => Wert<long>(
-            "select count(*) from y42.nachrichten n join y42.gruppen g on g.id = n.id_gruppe where g.kurzname = 'ad' and n.text like @text", new { text = "%" + text + "%" });
-
         string Zeile(int i, string preis, string bestand) =>
             artikel[i] + "\tA" + (i + 1) + "\t400A" + (i + 1) + "\tArtikel A" + (i + 1) + "\tZusatz A" + (i + 1) + "\t" + preis + "\t" + bestand + "\t1-3 Tage\t0.00";
 
-        /// <summary>Läuft, bis der Worker so oft gelaufen ist (LetzterExport geändert), wie verlangt.</summary>
-        static bool Laeufe(int anzahl)
-        {
-            var gesehen = new System.Collections.Generic.HashSet<string> { Opt(".ExportArtikel.LetzterExport") };
-            return LasseLaufen(() => new ExportArtikel(), () => gesehen.Add(Opt(".ExportArtikel.LetzterExport")) && gesehen.Count > anzahl, 20 * anzahl);
-        }
+        static bool Laeufe(int anzahl) => Laeufe(() => new ExportArtikel(), ".ExportArtikel.LetzterExport", anzahl);
 
         [Fact]
         public void ExportiertFeedAufDenHaendlerServer()
