@@ -62,7 +62,6 @@ namespace WinSCP
     public class RemoteFileInfo
     {
         public string Name { get; set; }
-        public string FullName { get; set; }
         public bool IsDirectory { get; set; }
     }
 
@@ -138,9 +137,9 @@ namespace WinSCP
         {
             var info = new RemoteDirectoryInfo();
             if (sftp != null)
-                info.Files.AddRange(sftp.ListDirectory(path).Select(f => new RemoteFileInfo { Name = f.Name, FullName = f.FullName, IsDirectory = f.IsDirectory }));
+                info.Files.AddRange(sftp.ListDirectory(path).Select(f => new RemoteFileInfo { Name = f.Name, IsDirectory = f.IsDirectory }));
             else
-                info.Files.AddRange(ftp.GetListing(path).Select(f => new RemoteFileInfo { Name = f.Name, FullName = f.FullName, IsDirectory = f.Type == FtpObjectType.Directory }));
+                info.Files.AddRange(ftp.GetListing(path).Select(f => new RemoteFileInfo { Name = f.Name, IsDirectory = f.Type == FtpObjectType.Directory }));
             return info;
         }
 

@@ -33,7 +33,7 @@ namespace y42Tools
             stufe = logLevel ?? stufe;
         }
 
-        public static string FileName => Path.Combine(verzeichnis, praefix + DateTime.Now.ToString("yyyy_MM_dd") + suffix + endung);
+        static string FileName => Path.Combine(verzeichnis, praefix + DateTime.Now.ToString("yyyy_MM_dd") + suffix + endung);
 
         public static void Info(string message, bool useBackgroundTask = false) => Schreibe(Severity.Info, message);
 
