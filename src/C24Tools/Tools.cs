@@ -134,5 +134,39 @@ namespace Check24Connector.C24Tools
             }
         }
         
+        /// <summary>
+        /// Verbindungsdaten für WinSCP aus den gespeicherten Einstellungen eines Servers.
+        /// Typ: 1 FTP, 2 FTPS (explizit), 3 SFTP; jeder andere Typ wirft eine Exception.
+        /// </summary>
+        public static WinSCP.SessionOptions SessionOptionen(string host, long port, string benutzer, string passwort, int typ)
+        {
+            var sessionOptions = new WinSCP.SessionOptions
+            {
+                HostName = host,
+                PortNumber = System.Convert.ToInt32(port),
+                UserName = benutzer,
+                Password = passwort,
+                Timeout = System.TimeSpan.FromSeconds(15)
+            };
+
+            switch (typ)
+            {
+                case 1: // FTP
+                    sessionOptions.Protocol = WinSCP.Protocol.Ftp;
+                    sessionOptions.FtpSecure = WinSCP.FtpSecure.None;
+                    break;
+                case 2: // FTPS
+                    sessionOptions.Protocol = WinSCP.Protocol.Ftp;
+                    sessionOptions.FtpSecure = WinSCP.FtpSecure.Explicit;
+                    break;
+                case 3: // SFTP
+                    sessionOptions.Protocol = WinSCP.Protocol.Sftp;
+                    sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey = true;
+                    break;
+                default:
+                    throw new System.Exception();
+            }
+            return sessionOptions;
+        }
     }
 }

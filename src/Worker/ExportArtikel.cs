@@ -241,32 +241,7 @@ namespace Check24Connector.Worker
                                 {
                                     try
                                     {
-                                        var sessionOptions = new WinSCP.SessionOptions
-                                        {
-                                            HostName = Settings.HaendlerFTPHost,
-                                            PortNumber = Convert.ToInt32(Settings.HaendlerFTPPort),
-                                            UserName = Settings.HaendlerFTPUserName,
-                                            Password = Settings.HaendlerFTPPwd,
-                                            Timeout = TimeSpan.FromSeconds(15)
-                                        };
-
-                                        switch (Settings.HaendlerFTPTyp)
-                                        {
-                                            case 1: // FTP
-                                                sessionOptions.Protocol = WinSCP.Protocol.Ftp;
-                                                sessionOptions.FtpSecure = WinSCP.FtpSecure.None;
-                                                break;
-                                            case 2: // FTPS
-                                                sessionOptions.Protocol = WinSCP.Protocol.Ftp;
-                                                sessionOptions.FtpSecure = WinSCP.FtpSecure.Explicit;
-                                                break;
-                                            case 3: // SFTP
-                                                sessionOptions.Protocol = WinSCP.Protocol.Sftp;
-                                                sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey = true;
-                                                break;
-                                            default:
-                                                throw new Exception();
-                                        }
+                                        var sessionOptions = C24Tools.Tools.SessionOptionen(Settings.HaendlerFTPHost, Settings.HaendlerFTPPort, Settings.HaendlerFTPUserName, Settings.HaendlerFTPPwd, Settings.HaendlerFTPTyp);
 
                                         // Connect
                                         session.Open(sessionOptions);

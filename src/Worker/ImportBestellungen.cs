@@ -73,32 +73,7 @@ namespace Check24Connector.Worker
                         {
                             try
                             {
-                                var sessionOptions = new WinSCP.SessionOptions
-                                {
-                                    HostName = Settings.Check24FTPHost,
-                                    PortNumber = Convert.ToInt32(Settings.Check24FTPPort),
-                                    UserName = Settings.Check24FTPUserName,
-                                    Password = Settings.Check24FTPPwd,
-                                    Timeout = TimeSpan.FromSeconds(15)
-                                };
-
-                                switch (Settings.Check24FTPTyp)
-                                {
-                                    case 1: // FTP
-                                        sessionOptions.Protocol = WinSCP.Protocol.Ftp;
-                                        sessionOptions.FtpSecure = WinSCP.FtpSecure.None;
-                                        break;
-                                    case 2: // FTPS
-                                        sessionOptions.Protocol = WinSCP.Protocol.Ftp;
-                                        sessionOptions.FtpSecure = WinSCP.FtpSecure.Explicit;
-                                        break;
-                                    case 3: // SFTP
-                                        sessionOptions.Protocol = WinSCP.Protocol.Sftp;
-                                        sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey = true;
-                                        break;
-                                    default:
-                                        throw new Exception();
-                                }
+                                var sessionOptions = C24Tools.Tools.SessionOptionen(Settings.Check24FTPHost, Settings.Check24FTPPort, Settings.Check24FTPUserName, Settings.Check24FTPPwd, Settings.Check24FTPTyp);
 
                                 // Connect
                                 session.Open(sessionOptions);
