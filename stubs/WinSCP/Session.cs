@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using FluentFTP;
 using Renci.SshNet;
 
@@ -85,7 +86,15 @@ namespace WinSCP
                 sftp = new SftpClient(options.HostName, options.PortNumber == 0 ? 22 : options.PortNumber, options.UserName, options.Password);
                 sftp.ConnectionInfo.Timeout = options.Timeout;
                 sftp.HostKeyReceived += (s, e) => e.CanTrust = options.GiveUpSecurityAndAcceptAnySshHostKey;
-                sftp.Connect();
+                // SSH.NET can wait past its Timeout in the version exchange; give up after Timeout as WinSCP does
+                var verbindung = Task.Run(() => sftp.Connect());
+                if (!((IAsyncResult)verbindung).AsyncWaitHandle.WaitOne(options.Timeout))
+                {
+                    sftp.Dispose();
+                    sftp = null;
+                    throw new TimeoutException("Zeitüberschreitung beim Verbindungsaufbau");
+                }
+                verbindung.GetAwaiter().GetResult();
             }
             else
             {
