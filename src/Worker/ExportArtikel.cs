@@ -274,7 +274,8 @@ namespace Check24Connector.Worker
                                             if (!string.IsNullOrEmpty(p))
                                             {
                                                 aufbau += "/" + p;
-                                                session.CreateDirectory(aufbau);
+                                                if (!session.FileExists(aufbau))
+                                                    session.CreateDirectory(aufbau);
                                             }
                                         }
                                     }

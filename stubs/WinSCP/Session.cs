@@ -131,15 +131,17 @@ namespace WinSCP
             return ftp.DirectoryExists(path) || ftp.FileExists(path);
         }
 
+        /// <summary>A plain mkdir as in WinSCP: fails if the folder already exists.</summary>
         public void CreateDirectory(string path)
         {
             if (sftp != null)
-            {
-                if (!sftp.Exists(path))
-                    sftp.CreateDirectory(path);
-            }
+                sftp.CreateDirectory(path);
             else
-                ftp.CreateDirectory(path);
+            {
+                var antwort = ftp.Execute("MKD " + path);
+                if (!antwort.Success)
+                    throw new SessionRemoteException(antwort.ErrorMessage, null);
+            }
         }
 
         public RemoteDirectoryInfo ListDirectory(string path)

@@ -47,6 +47,8 @@ namespace Check24Connector.Tests
         [Fact]
         public void ExportiertFeedAufDenHaendlerServer()
         {
+            // Nur das letzte Verzeichnis fehlt auf dem Server
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetDirectoryName(Feed)));
             Assert.True(LasseLaufen(() => new ExportArtikel(), () => Opt(".ExportArtikelFeed.Stand") != null));
 
             Assert.Equal(new[] { "Id\tArtikelNummer\tGTIN\tBezeichnung\tBeschreibung\tPreis\tBestand\tLieferzeit\tVersandkosten", Zeile(0, "12.50", "7.00"), Zeile(1, "3.00", "0.00") },
