@@ -14,6 +14,7 @@ using Dapper;
 using y42Tools;
 using y42Tools.Models.Std;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Check24Connector.Worker
 {
@@ -513,14 +514,14 @@ namespace Check24Connector.Worker
                     return "";
                 }
 
-                artikelFeedStrRueckgabe = check24Artikel.Id + "\t" +
-                                          check24Artikel.ArtikelNummer + "\t" +
-                                          check24Artikel.GTIN + "\t" +
-                                          check24Artikel.Bezeichnung + "\t" +
-                                          check24Artikel.Beschreibung + "\t" +
+                artikelFeedStrRueckgabe = FeedFeld(check24Artikel.Id) + "\t" +
+                                          FeedFeld(check24Artikel.ArtikelNummer) + "\t" +
+                                          FeedFeld(check24Artikel.GTIN) + "\t" +
+                                          FeedFeld(check24Artikel.Bezeichnung) + "\t" +
+                                          FeedFeld(check24Artikel.Beschreibung) + "\t" +
                                           check24Artikel.Preis.ToString("0.00", CultureInfo.InvariantCulture) + "\t" +
                                           check24Artikel.Bestand.ToString("0.00", CultureInfo.InvariantCulture) + "\t" +
-                                          check24Artikel.Lieferzeit + "\t" +
+                                          FeedFeld(check24Artikel.Lieferzeit) + "\t" +
                                           check24Artikel.Versandkosten.Value.ToString("0.00", CultureInfo.InvariantCulture);
 
                 SchreibeMarktplatzMatching(marktplatz, "artikel", artikel.Id, artikel.Artikelnummer, 1, artikel.StandDaten, 0, null, matching.ZusatzInfo1, matching.ZusatzInfo2);
@@ -533,6 +534,11 @@ namespace Check24Connector.Worker
 
             return artikelFeedStrRueckgabe;
         }
+
+        /// <summary>
+        /// Tabs und Zeilenumbrüche würden Spalten und Zeilen des Feeds verschieben, sie werden durch ein Leerzeichen ersetzt.
+        /// </summary>
+        static string FeedFeld(string text) => Regex.Replace(text ?? "", @"[\t\r\n]+", " ");
 
         void SchreibeMarktplatzMatching(Marktplatz marktplatz, string y42Typ, long y42Id, string marktplatzId, int imMarktplatz, DateTime? yanis42Stand = null, int fehlerAnz = 0, DateTime? fehlerAm = null, string zusatzInfo1 = null, string zusatzInfo2 = null)
         {

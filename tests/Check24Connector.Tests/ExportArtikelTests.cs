@@ -60,6 +60,15 @@ namespace Check24Connector.Tests
         }
 
         [Fact]
+        public void TabsUndZeilenumbruecheImTextVerschiebenKeineSpalten()
+        {
+            Sql("update std.artikel set bezeichnung = @bezeichnung, zusatz = @zusatz where id = @id", new { id = artikel[0], bezeichnung = "Artikel\tA1", zusatz = "Zusatz\r\nA1" });
+
+            Assert.True(LasseLaufen(() => new ExportArtikel(), () => Opt(".ExportArtikelFeed.Stand") != null));
+            Assert.Contains(Zeile(0, "12.50", "7.00"), File.ReadAllText(Feed).Split('\n'));
+        }
+
+        [Fact]
         public void FehlerhaftesSkriptSendetNichtsUndMeldetEinmal()
         {
             Settings.ScriptCheck24ExportArtikelFeed = "check24Artikel.Lieferzeit = ;";
