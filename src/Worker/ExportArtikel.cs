@@ -260,6 +260,7 @@ namespace Check24Connector.Worker
                                             TempDaten.SchreibeDaten(Settings.ModulKennungOptionen + ".ExportFeed.Fehler.FTPConnectionFehlerhaft", "1", 60);
                                         }
 
+                                        File.Delete(filename);
                                         return;
                                     }
 
