@@ -52,7 +52,7 @@ namespace Check24Connector.HauptDialog
             else
             {
                 tab_Info.Visibility = System.Windows.Visibility.Visible;
-                tab_Admin.Visibility = System.Windows.Visibility.Visible;
+                if (AktBenutzer.IstAdmin) tab_Admin.Visibility = System.Windows.Visibility.Visible;
             }
 
             HoleEmpfaenger();
