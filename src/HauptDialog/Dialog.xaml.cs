@@ -513,6 +513,7 @@ namespace Check24Connector.HauptDialog
                         // Fehlermeldung ausgeben
                         MessageBox.Show("Beim Versuch, mit den eingegebenen Zugangsdaten eine Verbindung zu Ihrem Internet-Server aufzubauen ist ein Fehler aufgetreten.\n\nBitte überprüfen Sie Ihre Einstellungen", "Fehler beim Verbindungsaufbau", MessageBoxButton.OK, MessageBoxImage.Error);
                         SetzeFocus(1, haendler_host);
+                        return;
                     }
                 }
 
