@@ -550,6 +550,11 @@ namespace Check24Connector.HauptDialog
                     fe.ShowDialog();
                 }
             }
+            catch (Exception ex)
+            {
+                // sonst ginge der Fehler in der Task von Button_Click unbemerkt verloren
+                MessageBox.Show("Beim Speichern der Einstellungen ist ein Fehler aufgetreten.\n\n" + ex.Message, "Fehler beim Speichern", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             finally
             {
                 bitte_warten.Visibility = System.Windows.Visibility.Hidden;
