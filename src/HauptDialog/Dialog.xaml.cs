@@ -62,6 +62,7 @@ namespace Check24Connector.HauptDialog
             timer.Tick += DispatcherUpdateInfo_Tick;
             timer.Interval = new TimeSpan(0, 0, 1);
             timer.Start();
+            Closed += (sender, e) => timer.Stop();
             
             Worker.DoWork += Worker_DoWork;
 

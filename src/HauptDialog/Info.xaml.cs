@@ -38,6 +38,10 @@ namespace Check24Connector.HauptDialog
             InfoTimer.Tick += new EventHandler(DispatcherUpdateInfo_Tick);
             InfoTimer.Interval = new TimeSpan(0, 0, 30); // Alle 30 Sekunden updaten
             InfoTimer.Start();
+            // Only while the control is shown: stopped when it is unloaded (tab change, dialog
+            // closed), started again when it is loaded.
+            Loaded += (sender, e) => InfoTimer.Start();
+            Unloaded += (sender, e) => InfoTimer.Stop();
         }
 
         //___________________________________________________________________________________________
