@@ -37,45 +37,45 @@ namespace Check24Connector
       // The registry key is per install directory, so two installs in different folders keep
       // separate debug levels.
       string modulkennung = y42Tools.Tools.CreateMD5(AppDomain.CurrentDomain.BaseDirectory);
-      object obj = Registry.GetValue("HKEY_CURRENT_USER\\Software\\JalneTor\\torronex42\\Module\\" + modulkennung, "DebugLevel", null);
+      object debugLevel = Registry.GetValue("HKEY_CURRENT_USER\\Software\\JalneTor\\torronex42\\Module\\" + modulkennung, "DebugLevel", null);
 
       // First run writes "Exception" as the default level, so the value can later be edited in the
       // registry.
-      if (obj == null)
+      if (debugLevel == null)
       {
         Registry.SetValue("HKEY_CURRENT_USER\\Software\\JalneTor\\torronex42\\Module\\" + modulkennung, "DebugLevel", "Exception");
-        obj = "Exception";
+        debugLevel = "Exception";
       }
 
       // The first call sets only the log path, with a Unix-millisecond suffix so each start writes
       // its own file; the calls in the switch then set only the severity.
       SimpleLog.SetLogFile(Path.Combine(Datenverzeichnis.Pfad, "Log", System.Environment.MachineName, "Check24Connector"), null, "_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(), null, null, null, null, false, null, null);
       // Matching is case-insensitive, and any unknown value falls back to Exception.
-      switch (obj.ToString().ToLower())
+      switch (debugLevel.ToString().ToLower())
       {
         case "info":
           {
-            SimpleLog.SetLogFile(null, null, null, null, null, new SimpleLog.Severity?(SimpleLog.Severity.Info), null, false, null, null);
+            SimpleLog.SetLogFile(null, null, null, null, null, SimpleLog.Severity.Info, null, false, null, null);
             break;
           }
         case "warning":
           {
-            SimpleLog.SetLogFile(null, null, null, null, null, new SimpleLog.Severity?(SimpleLog.Severity.Warning), null, false, null, null);
+            SimpleLog.SetLogFile(null, null, null, null, null, SimpleLog.Severity.Warning, null, false, null, null);
             break;
           }
         case "error":
           {
-            SimpleLog.SetLogFile(null, null, null, null, null, new SimpleLog.Severity?(SimpleLog.Severity.Error), null, false, null, null);
+            SimpleLog.SetLogFile(null, null, null, null, null, SimpleLog.Severity.Error, null, false, null, null);
             break;
           }
         default:
           {
-            SimpleLog.SetLogFile(null, null, null, null, null, new SimpleLog.Severity?(SimpleLog.Severity.Exception), null, false, null, null);
+            SimpleLog.SetLogFile(null, null, null, null, null, SimpleLog.Severity.Exception, null, false, null, null);
             break;
           }
       }
 
-      SimpleLog.Info("Loging aktiviert: level=" + obj);
+      SimpleLog.Info("Loging aktiviert: level=" + debugLevel);
 
       App app = (App)Application.Current;
       app.DispatcherUnhandledException += app.OnDispatcherUnhandledException;
@@ -85,7 +85,7 @@ namespace Check24Connector
 
       // The mutex name is a hash of the executable path, so only one instance per install runs,
       // while installs in other folders do not block each other.
-      string modulcodeBasis = y42Tools.Tools.CreateMD5(new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath.ToString());
+      string modulcodeBasis = y42Tools.Tools.CreateMD5(new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath);
       mutex = new Mutex(true, modulcodeBasis);
       // A second instance gets false here and exits. The first instance releases ownership at once
       // but still holds the handle in the field, which keeps the named mutex alive.
@@ -203,8 +203,8 @@ namespace Check24Connector
     {
       // Polled every second; another program requests the settings window by writing "setup" under
       // this key for this user, computer and executable path.
-      string ua = TempDaten.LeseDaten("Modul.StarteAktion", AktBenutzer.Id, AktComputer.Id, new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath, "");
-      if (ua == "setup")
+      string aktion = TempDaten.LeseDaten("Modul.StarteAktion", AktBenutzer.Id, AktComputer.Id, new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath, "");
+      if (aktion == "setup")
       {
         // The request is cleared before the dialog opens, so it is handled only once.
         TempDaten.SchreibeDaten("Modul.StarteAktion", AktBenutzer.Id, AktComputer.Id, new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath, "", 1);
@@ -255,37 +255,37 @@ namespace Check24Connector
           {
             while (rdr.Read())
             {
-              string sql1 = rdr["schluessel"].ToString();
+              string schluessel = rdr["schluessel"].ToString();
               // Example: with Kennung 3, "CHECK24Connector.Timer.ExportArtikel" is rewritten to
               // "CHECK24Connector.3.Timer.ExportArtikel", and the old entry is deleted.
-              Option.SchreibeOption(sql1.Replace("CHECK24Connector.", "CHECK24Connector." + AktModul.Kennung + "."), rdr["parameter"].ToString(), rdr["wert"].ToString());
-              Option.LoescheOption(sql1, rdr["parameter"].ToString());
+              Option.SchreibeOption(schluessel.Replace("CHECK24Connector.", "CHECK24Connector." + AktModul.Kennung + "."), rdr["parameter"].ToString(), rdr["wert"].ToString());
+              Option.LoescheOption(schluessel, rdr["parameter"].ToString());
             }
           }
         }
 
         // Convert.ToInt32 throws unless Kennung is numeric; ILIKE matches the old identifier in
         // any letter case.
-        string sql3 = "update std.preislisten set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
-        using (NpgsqlCommand cmd = new NpgsqlCommand(sql3, conn))
+        string sqlPreislisten = "update std.preislisten set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
+        using (NpgsqlCommand cmd = new NpgsqlCommand(sqlPreislisten, conn))
         {
           cmd.ExecuteNonQuery();
         }
 
-        string sql5 = "update std.bestellungen set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
-        using (NpgsqlCommand cmd = new NpgsqlCommand(sql5, conn))
+        string sqlBestellungen = "update std.bestellungen set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
+        using (NpgsqlCommand cmd = new NpgsqlCommand(sqlBestellungen, conn))
         {
           cmd.ExecuteNonQuery();
         }
 
-        string sql6 = "update std.marktplaetze set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
-        using (NpgsqlCommand cmd = new NpgsqlCommand(sql6, conn))
+        string sqlMarktplaetze = "update std.marktplaetze set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
+        using (NpgsqlCommand cmd = new NpgsqlCommand(sqlMarktplaetze, conn))
         {
           cmd.ExecuteNonQuery();
         }
 
-        string sql7 = "update std.lager  set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
-        using (NpgsqlCommand cmd = new NpgsqlCommand(sql7, conn))
+        string sqlLager = "update std.lager  set import_kennung = 'CHECK24Connector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'check24Connector'";
+        using (NpgsqlCommand cmd = new NpgsqlCommand(sqlLager, conn))
         {
           cmd.ExecuteNonQuery();
         }
