@@ -644,7 +644,7 @@ namespace Check24Connector.HauptDialog
             }
         }
 
-        private void SetzeFocus(int tabIndex, TextBox obj)
+        private void SetzeFocus(int tabIndex, TextBox textBox)
         {
             System.Threading.Tasks.Task.Delay(100).ContinueWith(_ =>
             {
@@ -658,7 +658,7 @@ namespace Check24Connector.HauptDialog
             {
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    ((TextBox)obj).Focus();
+                    textBox.Focus();
                 }));
             });
         }

@@ -133,7 +133,6 @@ namespace Check24Connector.HauptDialog
 
         private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var pageIdx = tabControl.SelectedIndex;
             HilfeDatei = "einstellungen-artikel-export-skript";
         }
     }
