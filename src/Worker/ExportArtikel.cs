@@ -202,9 +202,9 @@ namespace Check24Connector.Worker
                             var bestaende = y42Tools.Tools.HoleLagerBestaende(marktplatz.LagerId);
                             var preise = y42Tools.Tools.HolePreise(marktplatz.PreislisteId);
 
-                            foreach (Artikel artikelMariaDB in artikel)
+                            foreach (Artikel y42Artikel in artikel)
                             {
-                                SimpleLog.Info("Bearbeite Artikel mit id: " + artikelMariaDB.Id, true);
+                                SimpleLog.Info("Bearbeite Artikel mit id: " + y42Artikel.Id, true);
 
                                 if (zaehler % 30 == 0)
                                 {
@@ -221,7 +221,7 @@ namespace Check24Connector.Worker
                                 zaehler += 1;
 
                                 SimpleLog.Info("Erstelle Artikel-datei-start", true);
-                                string artikelFeedStr = BearbeiteArtikel(zaehler, marktplatz, artikelMariaDB, ref bestaende, ref preise);
+                                string artikelFeedStr = BearbeiteArtikel(zaehler, marktplatz, y42Artikel, ref bestaende, ref preise);
                                 SimpleLog.Info("Erstelle Artikel-datei-ende", true);
                                 if (!string.IsNullOrWhiteSpace(artikelFeedStr))
                                 {
