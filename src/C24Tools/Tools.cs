@@ -136,7 +136,7 @@ namespace Check24Connector.C24Tools
         
         /// <summary>
         /// Verbindungsdaten für WinSCP aus den gespeicherten Einstellungen eines Servers.
-        /// Typ: 1 FTP, 2 FTPS (explizit), 3 SFTP; jeder andere Typ wirft eine Exception.
+        /// Typ: Protokoll_FTP, Protokoll_FTPES oder Protokoll_SFTP aus FTPTools.FTPSicherheitsProtokoll; jeder andere Typ wirft eine Exception.
         /// </summary>
         public static WinSCP.SessionOptions SessionOptionen(string host, long port, string benutzer, string passwort, int typ)
         {
@@ -151,15 +151,15 @@ namespace Check24Connector.C24Tools
 
             switch (typ)
             {
-                case 1: // FTP
+                case (int)FTPTools.FTPSicherheitsProtokoll.Protokoll_FTP:
                     sessionOptions.Protocol = WinSCP.Protocol.Ftp;
                     sessionOptions.FtpSecure = WinSCP.FtpSecure.None;
                     break;
-                case 2: // FTPS
+                case (int)FTPTools.FTPSicherheitsProtokoll.Protokoll_FTPES:
                     sessionOptions.Protocol = WinSCP.Protocol.Ftp;
                     sessionOptions.FtpSecure = WinSCP.FtpSecure.Explicit;
                     break;
-                case 3: // SFTP
+                case (int)FTPTools.FTPSicherheitsProtokoll.Protokoll_SFTP:
                     sessionOptions.Protocol = WinSCP.Protocol.Sftp;
                     sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey = true;
                     break;
