@@ -35,7 +35,7 @@ namespace Check24Connector.HauptDialog
             // A DispatcherTimer ticks on the UI thread, so the handlers can set label Content
             // directly without Dispatcher.Invoke.
             DispatcherTimer InfoTimer = new DispatcherTimer();
-            InfoTimer.Tick += new EventHandler(DispatcherUpdateInfo_Tick);
+            InfoTimer.Tick += DispatcherUpdateInfo_Tick;
             InfoTimer.Interval = new TimeSpan(0, 0, 30); // Alle 30 Sekunden updaten
             InfoTimer.Start();
             // Only while the control is shown: stopped when it is unloaded (tab change, dialog
